@@ -27,7 +27,7 @@ static class Mapi
         var t = new System.Threading.Thread(() =>
         {
             var strings = new List<nint>();
-            var descs = nint.Zero;
+            var descs = IntPtr.Zero;
             try
             {
                 var dsz = Marshal.SizeOf<MapiFileDescW>();
@@ -40,7 +40,7 @@ static class Mapi
                     Marshal.StructureToPtr(new MapiFileDescW { position = -1, path = p, name = n }, descs + i * dsz, false);
                 }
                 var msg = new MapiMessageW { subject = subject, fileCount = files.Count, files = descs };
-                rc = MAPISendMailW(nint.Zero, nint.Zero, msg, 0x0D, 0);
+                rc = MAPISendMailW(IntPtr.Zero, IntPtr.Zero, msg, 0x0D, 0);
                 // SUCCESS, or the compose window was shown and cancelled out: either way the mail got
                 // its turn, and only something that could not be attempted sends it to the clipboard.
             }
@@ -48,7 +48,7 @@ static class Mapi
             finally
             {
                 foreach (var s in strings) Marshal.FreeHGlobal(s);
-                if (descs != nint.Zero) Marshal.FreeHGlobal(descs);
+                if (descs != IntPtr.Zero) Marshal.FreeHGlobal(descs);
                 done.Set();
             }
         }) { IsBackground = true };

@@ -134,7 +134,7 @@ sealed class SettingsForm : Form
     void Section(string title)
     {
         var l = new Label
-        { Text = title, AutoSize = true, Font = Look.Px(14 * DeviceDpi / 96f, 600),
+        { Text = title, AutoSize = true, Font = Look.Px(14 * this.DeviceDpi / 96f, 600),
           Margin = new Padding(0, _t.RowCount == 0 ? 0 : 14, 0, 6) };
         _t.Controls.Add(l, 0, _t.RowCount);
         _t.SetColumnSpan(l, 2);

@@ -66,7 +66,7 @@ internal sealed class ExplorerWatcher
 
                 var pending = Interlocked.Exchange(ref _closeRequest, null);
 
-                foreach (var w in (IEnumerable)shell.Windows())
+                foreach (dynamic w in (IEnumerable)shell.Windows())
                 {
                     try
                     {

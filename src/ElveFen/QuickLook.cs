@@ -13,7 +13,7 @@ internal static class QuickLook
     {
         Rectangle screen = Screen.FromPoint(Cursor.Position).WorkingArea;
 
-        PreviewForm panel = new PreviewForm(dock, quickLook: true);
+        PreviewForm panel = new PreviewForm(dock, full: true);
         Rectangle viewing = Rectangle.Inflate(screen, -screen.Width / 12, -screen.Height / 14);
         panel.ShowFiles(files, viewing, viewing, viewing);
         panel.Activate();

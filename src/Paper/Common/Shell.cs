@@ -32,7 +32,7 @@ static class Shell
 
     [DllImport("gdi32.dll")] static extern bool DeleteObject(IntPtr h);
 
-    public static Bitmap? Icon(string path, int px, bool thumbnail = false)
+    public static Bitmap? Icon(string path, int px = 16, bool thumbnail = false)
     {
         string key = $"{px}|{(thumbnail ? 1 : 0)}|{path}";
         if (Cache.TryGetValue(key, out var hit)) return hit;

@@ -34,7 +34,7 @@ internal sealed class PreviewForm : PanelForm
         {
             e.Graphics.Clear(BackColor);
             if (_b is null) return;
-            int m = (int)(14 * DeviceDpi / 96f);
+            int m = (int)(14 * this.DeviceDpi / 96f);
             float s = Math.Min((Width - m * 2f) / _b.Width, (Height - m * 2f) / _b.Height);
             var r = new RectangleF((Width - _b.Width * s) / 2, (Height - _b.Height * s) / 2, _b.Width * s, _b.Height * s);
             using (var shade = new SolidBrush(Color.FromArgb(40, 0, 0, 0))) e.Graphics.FillRectangle(shade, r.X + 2, r.Y + 3, r.Width, r.Height);

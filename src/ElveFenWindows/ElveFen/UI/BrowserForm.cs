@@ -97,7 +97,7 @@ internal sealed class BrowserForm : PanelForm
         FormClosed += (_, _) => Prefs.Changed -= Repaint;
     }
 
-    private void Repaint() { if (!IsDisposed) BeginInvoke(Invalidate); }
+    private void Repaint() { if (!IsDisposed) BeginInvoke(new Action(Invalidate)); }
 
     private void IndexChanged()
     {
