@@ -83,11 +83,12 @@ static class Prefs
         if (announce) Changed?.Invoke();
     }
 
-    /// The settings go back to their defaults; what is kept, the groups and the tags stay.
+    /// The settings go back to their defaults, the language too; what is kept, the groups and the tags stay.
     public static void ResetToDefaults()
     {
         var old = S;
         S = new() { Kept = old.Kept, Groups = old.Groups, Tags = old.Tags, TagColours = old.TagColours, LoginAsked = old.LoginAsked };
+        L.Init(S.Lang);
         Save();
     }
 }
