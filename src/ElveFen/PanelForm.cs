@@ -1,7 +1,7 @@
 namespace ElveFen;
 
-// A borderless panel floating above other windows. With saveAndRestore (the group, preview and
-// column windows) it takes the focus when shown and is moved and resized by hand, and it then
+// A borderless panel floating above other windows, shown without taking the focus. With
+// saveAndRestore (the group, preview and column windows) it is moved and resized by hand and then
 // saves its place and size (MovedOrSized) to be restored next time; without it (the bubble, the
 // drag ghost, the toast) it only shows.
 internal class PanelForm : Form
@@ -32,7 +32,7 @@ internal class PanelForm : Form
     protected virtual bool CanResize => false;
     protected virtual bool InMoveBar(Point p) => false;
     protected virtual void MovedOrSized() { }
-    protected override bool ShowWithoutActivation => !_saveAndRestore;
+    protected override bool ShowWithoutActivation => true;
 
     public void BeginMove() => Begin(0);
 
