@@ -11,7 +11,7 @@ internal class PanelForm : Form
     private Point _grab;
     private Rectangle _from;
     private int _edges;            // what the press holds: 0 the whole window, else 1 left, 2 top, 4 right, 8 bottom
-    private bool _changed;
+    private bool _changed, _activated;
 
     public PanelForm(bool saveAndRestore)
     {
@@ -33,6 +33,24 @@ internal class PanelForm : Form
     protected virtual bool InMoveBar(Point p) => false;
     protected virtual void MovedOrSized() { }
     protected override bool ShowWithoutActivation => true;
+
+    // Mono gives the keyboard to every window it shows, whatever ShowWithoutActivation says: unless
+    // the panel is activated meanwhile, it goes back where it was.
+    protected override void SetVisibleCore(bool value)
+    {
+        var had = value && !Visible ? Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != this && f.ContainsFocus) : null;
+        _activated = false;
+        base.SetVisibleCore(value);
+        if (had != null) BeginInvoke(new Action(() => { if (!_activated && !had.IsDisposed) (had.ActiveControl ?? had).Focus(); }));
+    }
+
+    // Activating a window does not give it the keyboard under Mono: this does.
+    public new void Activate()
+    {
+        _activated = true;
+        base.Activate();
+        Focus();
+    }
 
     public void BeginMove() => Begin(0);
 

@@ -30,6 +30,7 @@ public class BrowserTests
         dock.Show();
         dock.ClickTile(dir);
         var b = dock.Browser!;
+        b.Activate();                             // as a click in it does
         Assert.True(Ui.Until(() => b.ColumnRows(0) == 2));
         Assert.Equal(["sub", "b.txt"], Names(b, 0));
 
@@ -40,7 +41,7 @@ public class BrowserTests
         Assert.Equal(1, b.ColumnCount);
         Key(b, Keys.Down);                        // a file shows its preview, and the keys stay with the columns
         Assert.True(Ui.Until(() => dock.Preview is { Visible: true }));
-        Assert.True(b.Focused);
+        Assert.True(Ui.Until(() => b.Focused));
         Key(b, Keys.Escape);
         Assert.Null(dock.Browser);
     });

@@ -14,13 +14,6 @@ public class PreviewTests
     static void Click(Control c) => typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(c, [EventArgs.Empty]);
 
     // Mono's WindowsFormsSynchronizationContext posts through one control made on the first UI thread: make it this test's.
-    static void PostHere()
-    {
-        var c = new Control();
-        c.CreateControl();
-        typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, c);
-    }
-
     static void Key(PreviewForm p, Keys k)
     {
         var m = Message.Create(p.Handle, 0x100, (IntPtr)k, IntPtr.Zero);
@@ -66,7 +59,6 @@ public class PreviewTests
     {
         var file = Path.Combine(Ui.Folder(), "two.pdf");
         File.WriteAllText(file, TwoPages);
-        PostHere();
         using var dock = new DockForm(null);
         var p = Show(dock, file);
         var view = View(p);

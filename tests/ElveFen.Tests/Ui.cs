@@ -18,11 +18,24 @@ static class Ui
         Directory.CreateDirectory(Home);
     }
 
+    // One UI thread for every test: Mono's WinForms hands awaits back to the first thread that made a control.
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = StartThread();
+
+    static System.Collections.Concurrent.BlockingCollection<Action> StartThread()
+    {
+        var work = new System.Collections.Concurrent.BlockingCollection<Action>();
+        var t = new Thread(() => { foreach (var a in work.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        return work;
+    }
+
     /// A test's body on the UI thread, after the prefs went back to a first start.
     public static void Run(Action body)
     {
         Exception? failed = null;
-        var t = new Thread(() =>
+        using var done = new ManualResetEventSlim();
+        Work.Add(() =>
         {
             try
             {
@@ -35,11 +48,10 @@ static class Ui
             finally
             {
                 foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
+                done.Set();
             }
         });
-        t.SetApartmentState(ApartmentState.STA);
-        t.Start();
-        t.Join();
+        done.Wait();
         if (failed != null) throw new Exception(failed.Message, failed);
     }
 

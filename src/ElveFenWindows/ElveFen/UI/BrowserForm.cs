@@ -71,7 +71,7 @@ internal sealed class BrowserForm : PanelForm
         var c = _cols[_gridCol];
         var pics = c.Sel.OrderBy(i => i).Where(i => i < c.Rows.Count && !c.Rows[i].Folder)
                         .Select(i => c.Rows[i].Path).ToList();
-        if (pics.Count > 1) { _dock.ShowPreview(pics, Bounds, RowScreenRect(_gridCol, c.Sel.Min())); Focus(); }
+        if (pics.Count > 1) _dock.ShowPreview(pics, Bounds, RowScreenRect(_gridCol, c.Sel.Min()));
     }
 
     public string? Root => _cols.FirstOrDefault()?.Folder;
@@ -575,7 +575,7 @@ internal sealed class BrowserForm : PanelForm
     protected override void OnMouseDown(MouseEventArgs e)
     {
         base.OnMouseDown(e);
-        Activate(); Focus();
+        Activate();
         _downAt = e.Location;
         var (col, row) = Hit(e.Location);
         _down = (col, row);
@@ -684,7 +684,6 @@ internal sealed class BrowserForm : PanelForm
             _dock.ShowPreview(new() { r.Path }, Bounds, RowScreenRect(col, row));
         else
             Shell.Open(r.Path);
-        Focus();
         Invalidate();
     }
 
@@ -705,7 +704,6 @@ internal sealed class BrowserForm : PanelForm
         { _gridCol = col; _gridLater.Start(); }
         else if (files.Count == 1 && Prefs.S.ShowPreviews)
             _dock.ShowPreview(files, Bounds, RowScreenRect(col, c.Sel.Min()));
-        Focus();
         Invalidate();
     }
 
@@ -776,7 +774,7 @@ internal sealed class BrowserForm : PanelForm
 
     public void FocusResults()
     {
-        Activate(); Focus();
+        Activate();
         _focus = 0;
         if (_cols.Count > 0 && _cols[0].Rows.Count > 0)
         {
