@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 
 namespace Valnovik.Common;
@@ -6,6 +7,9 @@ namespace Valnovik.Common;
 public static class ShellLink
 {
     private const int HasIdList = 0x1, HasLinkInfo = 0x2, HasName = 0x4, HasRelativePath = 0x8, IsUnicode = 0x80;
+
+    // The narrow strings are in the system's code page, which Encoding.Default is not everywhere.
+    private static readonly Encoding Narrow = Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.ANSICodePage);
 
     // The stored local path when it is there on this machine (or nothing else is stored);
     // otherwise the relative path, taken from the link's own folder. Null when neither is stored.
@@ -37,12 +41,12 @@ public static class ShellLink
         var unicode = (flags & IsUnicode) != 0;
         if ((flags & HasName) != 0) at += 2 + BitConverter.ToUInt16(b, at) * (unicode ? 2 : 1);
         var count = BitConverter.ToUInt16(b, at);
-        var relative = unicode ? Encoding.Unicode.GetString(b, at + 2, count * 2) : Encoding.Default.GetString(b, at + 2, count);
+        var relative = unicode ? Encoding.Unicode.GetString(b, at + 2, count * 2) : Narrow.GetString(b, at + 2, count);
         var folder = Path.GetDirectoryName(Path.GetFullPath(lnkPath))!;
         return Path.GetFullPath(Path.Combine(folder, relative.Replace('\\', Path.DirectorySeparatorChar)));
     }
 
-    private static string Ansi(byte[] b, int i) => Encoding.Default.GetString(b, i, Array.IndexOf(b, (byte)0, i) - i);
+    private static string Ansi(byte[] b, int i) => Narrow.GetString(b, i, Array.IndexOf(b, (byte)0, i) - i);
 
     private static string Wide(byte[] b, int i)
     {

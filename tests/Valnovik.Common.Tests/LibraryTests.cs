@@ -112,7 +112,7 @@ public class LibraryTests
             b.AddRange(BitConverter.GetBytes(0x1 | 0x2 | 0x8 | 0x80));
             b.AddRange(new byte[0x4C - 24]);
             b.AddRange(new byte[] { 2, 0, 0, 0 }); // ID list: 2 bytes, just its terminator
-            var path = Encoding.Default.GetBytes(local + "\0");
+            var path = Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.ANSICodePage).GetBytes(local + "\0");
             foreach (var v in new[] { 28 + path.Length + 1, 28, 1, 0, 28, 0, 28 + path.Length }) b.AddRange(BitConverter.GetBytes(v));
             b.AddRange(path);
             b.Add(0); // empty common path suffix
@@ -126,6 +126,8 @@ public class LibraryTests
 
         Assert.Equal(target, ShellLink.TargetOf(Write(target)));
         Assert.Equal(target, ShellLink.TargetOf(Write(@"C:\Users\someone\Target")));
+        var cafe = Directory.CreateDirectory(Path.Combine(dir, "Café")).FullName;   // written in the system's code page, as Windows does
+        Assert.Equal(cafe, ShellLink.TargetOf(Write(cafe)));
     }
 
     [Fact]
