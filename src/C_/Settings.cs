@@ -114,10 +114,12 @@ sealed class SettingsForm : Form
             Prefs.ResetToDefaults();
             Login.Set(true);
             _dock.SetEdge(Prefs.Edge);
+            var old = _t;
             Controls.Clear();
             Build();
             Look.Style(this);
             ShowIndex();
+            BeginInvoke(new Action(old.Dispose));   // after this click, whose button it holds
         };
         buttons.Controls.Add(close);
         buttons.Controls.Add(reset);

@@ -143,6 +143,7 @@ static class Share
     // takes a deferral and completes it once the files are in place.
 
     static readonly Guid DtmIid = new(0xa5caee9b, 0x8708, 0x49d1, 0x8d, 0x36, 0x67, 0xd2, 0x5a, 0x8d, 0xa0, 0x0c);
+    static TypedEventHandler<DataTransferManager, DataRequestedEventArgs> _requested;   // the last share's, taken off before the next
 
     public static void System(DockForm dock, List<string> files)
     {
@@ -152,7 +153,8 @@ static class Share
             var interop = DataTransferManager.As<IDataTransferManagerInterop>();
             var iid = DtmIid;
             var manager = MarshalInterface<DataTransferManager>.FromAbi(interop.GetForWindow(hwnd, ref iid));
-            manager.DataRequested += async (_, args) =>
+            if (_requested != null) manager.DataRequested -= _requested;
+            manager.DataRequested += _requested = async (_, args) =>
             {
                 var deferral = args.Request.GetDeferral();
                 try
@@ -163,7 +165,7 @@ static class Share
                     args.Request.Data.Properties.Title = files.Count == 1 ? Path.GetFileName(files[0]) : L.Count(files.Count, "{0} file", "{0} files");
                     args.Request.Data.SetStorageItems(items);
                 }
-                catch { }
+                catch (Exception ex) { args.Request.FailWithDisplayText(L.T("Can't open it") + ": " + ex.Message); }
                 finally { deferral.Complete(); }
             };
             interop.ShowShareUIForWindow(hwnd);

@@ -113,7 +113,7 @@ internal sealed class AppChooser : PanelForm
     {
         base.OnMouseWheel(e);
         int max = Math.Max(0, Listed.Count * RowH - (Height - Top0 - P(8)));
-        _scroll = Math.Max(0, Math.Min(max, _scroll - e.Delta / 120 * RowH * 2));
+        _scroll = Math.Max(0, Math.Min(max, _scroll - e.Delta * RowH * 2 / 120));
         Invalidate();
     }
 

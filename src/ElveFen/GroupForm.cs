@@ -129,7 +129,7 @@ internal sealed class GroupForm : PanelForm
     protected override void OnMouseWheel(System.Windows.Forms.MouseEventArgs e)
     {
         base.OnMouseWheel(e);
-        _scroll -= e.Delta / 120 * (Cell / 2);
+        _scroll -= e.Delta * (Cell / 2) / 120;
         ClampScroll();
         Invalidate();
     }

@@ -11,7 +11,7 @@ internal class PanelForm : Form
     private Point _grab;
     private Rectangle _from;
     private int _edges;            // what the press holds: 0 the whole window, else 1 left, 2 top, 4 right, 8 bottom
-    private bool _changed, _activated;
+    private bool _changed, _activated, _rim;
 
     public PanelForm(bool saveAndRestore)
     {
@@ -96,6 +96,8 @@ internal class PanelForm : Form
     {
         int edges = m.Msg is 0x200 or 0x201 ? EdgesAt(PointToClient(Cursor.Position)) : 0;
         if (m.Msg == 0x201 && edges != 0) { Begin(edges); return; }
+        if (m.Msg == 0x200 && _rim && edges == 0) Cursor = Cursors.Default;   // off the rim: the panel's own mouse handling may pick another
+        if (m.Msg == 0x200) _rim = edges != 0;
         base.WndProc(ref m);
         if (m.Msg == 0x200 && edges != 0)
             Cursor = edges switch { 1 or 4 => Cursors.SizeWE, 2 or 8 => Cursors.SizeNS, 3 or 12 => Cursors.SizeNWSE, _ => Cursors.SizeNESW };

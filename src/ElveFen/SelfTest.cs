@@ -60,8 +60,8 @@ static class SelfTest
             using var br = new System.Drawing.Drawing2D.LinearGradientBrush(new System.Drawing.Rectangle(0, 0, 640, 400),
                 System.Drawing.Color.FromArgb(255, 59, 71), System.Drawing.Color.FromArgb(40, 40, 60), 35f);
             g.FillRectangle(br, 0, 0, 640, 400);
-            g.DrawString("ElveFen", new System.Drawing.Font("Segoe UI", 48, System.Drawing.FontStyle.Bold),
-                          System.Drawing.Brushes.White, 40, 150);
+            using var font = new System.Drawing.Font("Segoe UI", 48, System.Drawing.FontStyle.Bold);
+            g.DrawString("ElveFen", font, System.Drawing.Brushes.White, 40, 150);
             bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
         }
         var pdf = Path.Combine(proj, "Brief.pdf");

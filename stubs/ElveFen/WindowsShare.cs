@@ -22,6 +22,7 @@ internal sealed class DataRequest
 {
     public DataPackage Data { get; } = new();
     public DataRequestDeferral GetDeferral() => new();
+    public void FailWithDisplayText(string value) { }
 }
 
 internal sealed class DataRequestDeferral

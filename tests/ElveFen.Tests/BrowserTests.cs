@@ -47,6 +47,27 @@ public class BrowserTests
     });
 
     [Fact]
+    public void A_double_click_on_an_app_starts_it_once() => Ui.Run(() =>
+    {
+        var dir = Ui.Folder();
+        var app = Path.Combine(dir, "run.bat");
+        File.WriteAllText(app, "#!/bin/sh\necho x >> \"$0.ran\"\n");
+        System.Diagnostics.Process.Start("chmod", $"+x \"{app}\"").WaitForExit();
+        var dock = new DockForm(null);
+        dock.OpenBrowser(dir, dock.Bounds, dock.Bounds);
+        var b = dock.Browser!;
+        Assert.True(Ui.Until(() => b.ColumnRows(0) == 1));
+        var row = b.RectangleToClient((Rectangle)typeof(BrowserForm).GetMethod("RowScreenRect", Own)!.Invoke(b, [0, 0])!);
+        MouseEventArgs At(int clicks) => new(MouseButtons.Left, clicks, row.X + row.Width / 2, row.Y + row.Height / 2, 0);
+        // as Mono hands on a double-click: the second press, the double-click, then its release
+        foreach (var (on, clicks) in new[] { ("OnMouseDown", 1), ("OnMouseUp", 1), ("OnMouseDown", 2), ("OnMouseDoubleClick", 2), ("OnMouseUp", 2) })
+            GroupTests.Raise(b, on, At(clicks));
+        Assert.True(Ui.Until(() => File.Exists(app + ".ran")));
+        Ui.Until(() => false, 1000);
+        Assert.Single(File.ReadAllLines(app + ".ran"));
+    });
+
+    [Fact]
     public void Ctrl_Alt_1_to_7_sort_by_each_key_kept_in_prefs_with_folders_on_top() => Ui.Run(() =>
     {
         var dir = Ui.Folder("a.txt", "b.png", "c.md", "z/");

@@ -81,6 +81,21 @@ public class GroupTests
     });
 
     [Fact]
+    public void Wheel_steps_below_a_notch_scroll_the_group_and_the_app_chooser() => Ui.Run(() =>
+    {
+        var many = Directory.GetFiles(Ui.Folder([.. Enumerable.Range(0, 60).Select(i => $"f{i}.txt")]));
+        var gv = Open(many);
+        var ch = new AppChooser(gv) { Apps = [.. many] };
+        gv.Chooser = ch;
+        ch.Show();
+        foreach (Control c in new Control[] { gv, ch })
+        {
+            Raise(c, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 10, 10, -40));
+            Assert.True((int)c.GetType().GetField("_scroll", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(c)! > 0, c.Name);
+        }
+    });
+
+    [Fact]
     public void The_app_chooser_adds_a_clicked_app_and_marks_those_in() => Ui.Run(() =>
     {
         var dir = Ui.Folder("Word.lnk", "Paint.lnk");

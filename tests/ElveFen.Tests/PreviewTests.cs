@@ -110,6 +110,38 @@ public class PreviewTests
     });
 
     [Fact]
+    public void A_card_dragged_onto_the_dock_brings_its_own_file_only() => Ui.Run(() =>
+    {
+        var dir = Ui.Folder("a.txt", "b.txt");
+        Prefs.S.AutoHide = false;
+        using var dock = new DockForm(null);
+        dock.Show();
+        var card = View(Show(dock, Path.Combine(dir, "a.txt"), Path.Combine(dir, "b.txt"))).Controls[1];
+        Point from = card.PointToScreen(new Point(card.Width / 2, card.Height / 2)), to = dock.PointToScreen(new Point(dock.Width / 2, dock.Height - 4));
+        // a user's drag, through the display: Mono's drag and drop follows the real pointer
+        using var hand = System.Diagnostics.Process.Start("xdotool", $"mousemove {from.X} {from.Y} mousedown 1 sleep 0.2 mousemove {from.X + 20} {from.Y} " +
+            $"sleep 0.2 mousemove {to.X} {to.Y - 10} sleep 0.2 mousemove {to.X} {to.Y} sleep 0.3 mouseup 1");
+        Assert.True(Ui.Until(() => hand.HasExited && Store.Kept.Count > 0, 10000));
+        Assert.Equal([Path.Combine(dir, "b.txt")], Store.Kept);
+    });
+
+    [Fact]
+    public void The_resize_arrow_shows_on_the_rim_only() => Ui.Run(() =>
+    {
+        using var dock = new DockForm(null);
+        var p = Show(dock, Path.Combine(Ui.Folder("a.txt"), "a.txt"));
+        var wndProc = typeof(Control).GetMethod("WndProc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        Cursor Move(int x, int y)
+        {
+            Cursor.Position = p.PointToScreen(new Point(x, y));
+            wndProc.Invoke(p, [Message.Create(p.Handle, 0x200, IntPtr.Zero, IntPtr.Zero)]);
+            return p.Cursor;
+        }
+        Assert.Equal(Cursors.SizeWE, Move(1, p.Height / 2));
+        Assert.Equal(Cursors.Default, Move(p.Width / 2, p.Height / 2));
+    });
+
+    [Fact]
     public void Quick_look_opens_large_and_keeps_no_size() => Ui.Run(() =>
     {
         var file = Path.Combine(Ui.Folder("a.txt"), "a.txt");

@@ -105,9 +105,10 @@ static class Shell
             for (int y = 0; y < d.Height && !alpha; y += 3)
                 for (int x = 0; x < d.Width; x += 3)
                     if (Marshal.ReadByte(d.Scan0, y * d.Stride + x * 4 + 3) != 0) { alpha = true; break; }
-            return alpha ? new Bitmap(view) : new Bitmap(raw); // complete copy reads clear of the unlock
+            if (alpha) return new Bitmap(view); // complete copy reads clear of the unlock
         }
         finally { raw.UnlockBits(d); }
+        return new Bitmap(raw);             // copied once unlocked: a locked bitmap can't be
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -183,7 +184,7 @@ static class Shell
         return i > 0 ? cmd.Substring(0, i + 4) : null;
     }
     public static void OpenWithApp(string exe, IEnumerable<string> paths)
-    { try { Process.Start(new ProcessStartInfo(exe, string.Join(' ', paths.Select(p => "\"" + p + "\""))) { UseShellExecute = true }); } catch { } }
+    { try { Process.Start(new ProcessStartInfo(exe, string.Join(' ', paths.Select(p => "\"" + p + "\""))) { UseShellExecute = true }); } catch (Exception ex) { Toast.Show(L.T("Can't open it") + ": " + ex.Message, 4200); } }
 
     public static void CopyFiles(IEnumerable<string> paths)
     {

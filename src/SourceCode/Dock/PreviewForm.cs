@@ -299,7 +299,7 @@ internal sealed class PreviewForm : PanelForm
                         ActiveDrag.On = true;
                         try
                         {
-                            Shell.DragOut(c, _files);
+                            Shell.DragOut(c, [file]);
                         }
                         finally { ActiveDrag.On = false; }
                     }
@@ -367,7 +367,7 @@ internal sealed class PreviewForm : PanelForm
             int n = r.Read(buf, 0, buf.Length);
             tb.Text = new string(buf, 0, n).Replace("\r\n", "\n").Replace("\n", "\r\n");
         }
-        catch { }
+        catch { ShowHandler(file); return; }
         SetView(tb);
     }
 

@@ -80,11 +80,11 @@ internal sealed class PreviewHost : Control
             else if (o is IInitializeWithStream ist)
             {
                 // 0x20: read access, others may not write — the file stays open while shown
-                if (SHCreateStreamOnFileEx(path, 0x20, 0, false, IntPtr.Zero, out var st) != 0) return false;
+                if (SHCreateStreamOnFileEx(path, 0x20, 0, false, IntPtr.Zero, out var st) != 0) { Marshal.FinalReleaseComObject(o); return false; }
                 _stream = st;
                 ist.Initialize(st, 0);
             }
-            else return false;
+            else { Marshal.FinalReleaseComObject(o); return false; }
 
             _handler = (IPreviewHandler)o;
             var rc = Rect();

@@ -93,6 +93,7 @@ internal sealed class BrowserForm : PanelForm
         SearchIndex.Shared.Changed += IndexChanged;
         FormClosed += (_, _) => SearchIndex.Shared.Changed -= IndexChanged;
         FormClosed += (_, _) => _hoverTimer.Dispose();
+        FormClosed += (_, _) => { if (Glyphs != null) _glyphFont?.Dispose(); };   // else it is Look's shared font
         Prefs.Changed += Repaint;
         FormClosed += (_, _) => Prefs.Changed -= Repaint;
     }
@@ -173,6 +174,7 @@ internal sealed class BrowserForm : PanelForm
         Task.Run(() =>
         {
             var rows = new List<Row>();
+            string? failed = null;
             try
             {
                 foreach (var f in new DirectoryInfo(folder).EnumerateFileSystemInfos())
@@ -186,7 +188,7 @@ internal sealed class BrowserForm : PanelForm
                     rows.Add(MakeRow(f.FullName, isFolder, info: f));
                 }
             }
-            catch { }
+            catch (Exception ex) { failed = ex.Message; }
             try
             {
                 BeginInvoke(() =>
@@ -195,6 +197,7 @@ internal sealed class BrowserForm : PanelForm
                     c.Loading = false;
                     Sort(c);
                     Invalidate();
+                    if (failed != null) Toast.Show(L.T("Can't open it") + ": " + failed, 4200);
                 });
             }
             catch { }
@@ -656,6 +659,7 @@ internal sealed class BrowserForm : PanelForm
         var r = _cols[col].Rows[row];
         _dock.Preview?.Close();
         if (r.Folder) { Shell.OpenInExplorer(Items.Resolve(r.Path)); return; }
+        if (r.App || !Prefs.S.ShowPreviews) return;                // the first click opened it already
         Shell.Open(r.Path);
     }
 
