@@ -50,10 +50,10 @@ internal sealed class AppChooser : PanelForm
         }
     }
 
-    private int Top0 => P(24) + _search.PreferredHeight;
+    private int ListTop => P(24) + _search.PreferredHeight;
     private int RowH => P(36);
 
-    private Rectangle RowRect(int i) => new(P(8), Top0 + i * RowH - _scroll, Width - P(16), RowH);
+    private Rectangle RowRect(int i) => new(P(8), ListTop + i * RowH - _scroll, Width - P(16), RowH);
 
     protected override void OnPaint(PaintEventArgs e)
     {
@@ -64,14 +64,14 @@ internal sealed class AppChooser : PanelForm
         using (var path = Look.Round(new RectangleF(0.5f, 0.5f, Width - 1, Height - 1), P(10)))
             g.DrawPath(pen, path);
         var apps = Listed;
-        g.SetClip(new Rectangle(0, Top0, Width, Height - Top0 - P(8)));
+        g.SetClip(new Rectangle(0, ListTop, Width, Height - ListTop - P(8)));
         if (apps.Count == 0)
-            TextRenderer.DrawText(g, L.T("No apps found"), Look.Px(12f * S), new Rectangle(0, Top0, Width, P(60)), Look.Dim,
+            TextRenderer.DrawText(g, L.T("No apps found"), Look.Px(12f * S), new Rectangle(0, ListTop, Width, P(60)), Look.Dim,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         for (int i = 0; i < apps.Count; i++)
         {
             var r = RowRect(i);
-            if (r.Bottom < Top0 || r.Top > Height) continue;
+            if (r.Bottom < ListTop || r.Top > Height) continue;
             if (i == _hot) Look.FillRound(g, Look.Hover, r, P(6));
             if (Shell.Icon(apps[i], P(24)) is { } icon) g.DrawImage(icon, r.Left + P(6), r.Top + P(6), P(24), P(24));
             var fmt = TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix;
@@ -86,7 +86,7 @@ internal sealed class AppChooser : PanelForm
     {
         var apps = Listed;
         for (int i = 0; i < apps.Count; i++)
-            if (p.Y >= Top0 && RowRect(i).Contains(p)) return i;
+            if (p.Y >= ListTop && RowRect(i).Contains(p)) return i;
         return -1;
     }
 
@@ -112,7 +112,7 @@ internal sealed class AppChooser : PanelForm
     protected override void OnMouseWheel(MouseEventArgs e)
     {
         base.OnMouseWheel(e);
-        int max = Math.Max(0, Listed.Count * RowH - (Height - Top0 - P(8)));
+        int max = Math.Max(0, Listed.Count * RowH - (Height - ListTop - P(8)));
         _scroll = Math.Max(0, Math.Min(max, _scroll - e.Delta * RowH * 2 / 120));
         Invalidate();
     }

@@ -64,7 +64,7 @@ internal sealed class PreviewHost : Control
 
     public bool Open(string path)
     {
-        Close2();
+        Close();
         if (HandlerFor(path) is not Guid clsid) return false;
         try
         {
@@ -92,7 +92,7 @@ internal sealed class PreviewHost : Control
             _handler.DoPreview();
             return true;
         }
-        catch { Close2(); return false; }
+        catch { Close(); return false; }
     }
 
     RECT Rect() => new() { left = 0, top = 0, right = ClientSize.Width, bottom = ClientSize.Height };
@@ -103,7 +103,7 @@ internal sealed class PreviewHost : Control
         if (_handler != null) { try { var r = Rect(); _handler.SetRect(ref r); } catch { } }
     }
 
-    public void Close2()
+    public void Close()
     {
         if (_handler != null)
         {
@@ -119,5 +119,5 @@ internal sealed class PreviewHost : Control
         if (_stream != null) { try { Marshal.ReleaseComObject(_stream); } catch { } _stream = null; }
     }
 
-    protected override void Dispose(bool disposing) { Close2(); base.Dispose(disposing); }
+    protected override void Dispose(bool disposing) { Close(); base.Dispose(disposing); }
 }

@@ -149,13 +149,13 @@ internal sealed class SearchIndex
 
     private static List<Item> Walk(List<string> roots)
     {
-        var out_ = new List<Item>();
+        var found = new List<Item>();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         void add(string p, bool folder)
         {
             if (!seen.Add(p)) return;
             string n = System.IO.Path.GetFileName(p); if (n.Length == 0) n = p;
-            out_.Add(new Item(p, n, Fold(n), folder));
+            found.Add(new Item(p, n, Fold(n), folder));
         }
         foreach (string root in roots)
         {
@@ -165,7 +165,7 @@ internal sealed class SearchIndex
             if (!isDir) continue;
             var stack = new Stack<string>();
             stack.Push(root);
-            while (stack.Count > 0 && out_.Count < MaxItems)
+            while (stack.Count > 0 && found.Count < MaxItems)
             {
                 string dir = stack.Pop();
                 System.Collections.Generic.IEnumerable<System.IO.FileSystemInfo> entries;
@@ -182,13 +182,13 @@ internal sealed class SearchIndex
                         bool entryIsDir = (attrs & System.IO.FileAttributes.Directory) != 0;
                         add(e.FullName, entryIsDir);
                         if (entryIsDir && (attrs & System.IO.FileAttributes.ReparsePoint) == 0) stack.Push(e.FullName);
-                        if (out_.Count >= MaxItems) break;
+                        if (found.Count >= MaxItems) break;
                     }
                 }
                 catch { }
             }
         }
-        return out_;
+        return found;
     }
 
     public static string Fold(string s)

@@ -133,9 +133,9 @@ static class Shell
     // Show files selected in their folder (selects the first one).
     public static void Reveal(IEnumerable<string> paths)
     {
-        var first = paths.ToList();
-        if (first.Count == 0) return;
-        try { Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + first[0] + "\"") { UseShellExecute = true }); } catch { }
+        var all = paths.ToList();
+        if (all.Count == 0) return;
+        try { Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + all[0] + "\"") { UseShellExecute = true }); } catch { }
     }
     public static void OpenWith(IntPtr owner, string path)
     {

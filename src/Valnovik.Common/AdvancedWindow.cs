@@ -278,8 +278,8 @@ public sealed class AdvancedWindow : Form
         }
         _list.ResumeLayout(true);
 
-        var laterneWidth = _header.ClientSize.Width - _header.Padding.Horizontal - _star.Width - _star.Margin.Horizontal;
-        _pitch.MaximumSize = new Size(Math.Max(80, laterneWidth), 0);
+        var pitchWidth = _header.ClientSize.Width - _header.Padding.Horizontal - _star.Width - _star.Margin.Horizontal;
+        _pitch.MaximumSize = new Size(Math.Max(80, pitchWidth), 0);
 
         var noteWidth = _footer.ClientSize.Width - _footer.Padding.Horizontal
             - _notNow.Width - _notNow.Margin.Horizontal

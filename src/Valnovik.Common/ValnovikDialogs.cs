@@ -20,7 +20,7 @@ public static class ValnovikDialogs
         {
             var product = catalog.Product;
             var buy = new TaskDialogButton(Wording.BuyProductAdvanced(product), enabled: true, allowCloseDialog: true);
-            var catalog_ = new TaskDialogButton("See everything in ADVANCED", enabled: true, allowCloseDialog: true);
+            var seeAdvanced = new TaskDialogButton("See everything in ADVANCED", enabled: true, allowCloseDialog: true);
             var notNow = new TaskDialogButton("Not now", enabled: true, allowCloseDialog: true);
 
             var page = new TaskDialogPage
@@ -33,7 +33,7 @@ public static class ValnovikDialogs
                 // the app's own icon instead.
                 Icon = AppTaskIcon(),
 
-                Buttons = { buy, catalog_, notNow },
+                Buttons = { buy, seeAdvanced, notNow },
                 DefaultButton = buy,
                 AllowCancel = true,
                 SizeToContent = true
@@ -44,7 +44,7 @@ public static class ValnovikDialogs
             {
                 Browser.OpenBuy(product, owner);
             }
-            else if (picked == catalog_)
+            else if (picked == seeAdvanced)
             {
                 AdvancedWindow.ShowFor(owner, catalog);
             }
@@ -81,7 +81,7 @@ public static class ValnovikDialogs
     {
         var product = catalog.Product;
         var support = new TaskDialogButton("Support VALNOVIK ♥", enabled: true, allowCloseDialog: true);
-        var catalog_ = new TaskDialogButton("See everything in ADVANCED", enabled: true, allowCloseDialog: true);
+        var seeAdvanced = new TaskDialogButton("See everything in ADVANCED", enabled: true, allowCloseDialog: true);
         var close = new TaskDialogButton("Close", enabled: true, allowCloseDialog: true);
 
         var page = new TaskDialogPage
@@ -91,7 +91,7 @@ public static class ValnovikDialogs
             Text = Wording.VersionLine(product) + "\n\n" + description,
             Footnote = new TaskDialogFootnote("Made by VALNOVIK · <a href=\"https://valnovik.example\">valnovik.example</a>"),
             EnableLinks = true,
-            Buttons = { support, catalog_, close },
+            Buttons = { support, seeAdvanced, close },
             DefaultButton = close,
             AllowCancel = true,
 
@@ -111,7 +111,7 @@ public static class ValnovikDialogs
         {
             Browser.OpenSupport(owner);
         }
-        else if (picked == catalog_)
+        else if (picked == seeAdvanced)
         {
             AdvancedWindow.ShowFor(owner, catalog);
         }
