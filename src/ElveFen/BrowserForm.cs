@@ -743,8 +743,7 @@ internal sealed class BrowserForm : PanelForm
         int shortcut = 1;
         foreach (var k in keys)
         {
-            var key = k;
-            var item = Look.Item(SortTitle(k), () => SetSort(search, key), KeyOf(c) == k, true);
+            var item = Look.Item(SortTitle(k), () => SetSort(search, k), KeyOf(c) == k, true);
             if (k != SortKey.Relevance && shortcut <= 7) item.ShortcutKeyDisplayString = "Ctrl+Alt+" + shortcut++;
             menu.Items.Add(item);
         }

@@ -289,8 +289,7 @@ internal sealed class GroupForm : PanelForm
         else if (e.Button == System.Windows.Forms.MouseButtons.Right && t >= 0)
         {
             var raw = ItemsList[t];
-            var gid = Id;
-            var m = Menus.ForItems(_dock, [raw], new Menus.Context { GroupId = gid, Owner = this, AfterChange = () => { Relayout(); Invalidate(); } });
+            var m = Menus.ForItems(_dock, [raw], new Menus.Context { GroupId = Id, Owner = this, AfterChange = () => { Relayout(); Invalidate(); } });
             _dock.Busy++;  // keep the strip revealed while the menu is up
             m.Closed += (_, _) => { _dock.Busy = System.Math.Max(0, _dock.Busy - 1); BeginInvoke(() => m.Dispose()); };
             m.Show(this, e.Location);

@@ -172,11 +172,10 @@ internal sealed class PreviewForm : PanelForm
         int h = _bottom.Height, pad = P(10), right = _bottom.Width - pad;
         foreach (Button b in new[] { _open, _reveal, _share })
         {
-            Control c = b;
-            Size sz = c.PreferredSize;
+            Size sz = b.PreferredSize;
             sz.Height = P(26);
             right -= sz.Width;
-            c.SetBounds(right, (h - sz.Height) / 2, sz.Width, sz.Height);
+            b.SetBounds(right, (h - sz.Height) / 2, sz.Width, sz.Height);
             right -= P(6);
         }
         int left = pad;
@@ -267,14 +266,13 @@ internal sealed class PreviewForm : PanelForm
 
         var flow = new FlowLayoutPanel { AutoScroll = true, BackColor = Look.Panel, Padding = new Padding(P(8)) };
         int tile = P(132);
-        foreach (string f in _files)
+        foreach (string file in _files)
         {
-            string file = f;
             var card = new Panel { Size = new Size(tile, tile + P(28)), Margin = new Padding(P(6)), Cursor = Cursors.Hand };
             var pic = new PictureBox { SizeMode = PictureBoxSizeMode.Zoom, Bounds = new Rectangle(P(6), P(6), tile - P(12), tile - P(12)) };
             var lbl = new Label
             {
-                Text = Path.GetFileName(f),
+                Text = Path.GetFileName(file),
                 AutoEllipsis = true,
                 TextAlign = ContentAlignment.MiddleCenter,
                 Bounds = new Rectangle(0, tile - P(2), tile, P(26)),
@@ -285,7 +283,7 @@ internal sealed class PreviewForm : PanelForm
             card.Controls.Add(lbl);
             void pick(object? _, EventArgs __) => ShowOne(file, true);
             void open(object? _, EventArgs __) => Shell.Open(file);
-            Shell.IconAsync(this, f, tile - P(12), true, b => { if (!pic.IsDisposed) pic.Image = b; });
+            Shell.IconAsync(this, file, tile - P(12), true, b => { if (!pic.IsDisposed) pic.Image = b; });
             foreach (Control c in new Control[] { card, pic, lbl })
             {
                 Point down = default;
@@ -315,8 +313,7 @@ internal sealed class PreviewForm : PanelForm
     {
         _single = file;
         IReadOnlyList<string> tags = Tags.Of(file);
-        string category = Items.Where(file);
-        string meta = category;
+        string meta = Items.Where(file);
         try
         {
             var fi = new FileInfo(file);

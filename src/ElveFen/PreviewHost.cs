@@ -55,7 +55,7 @@ internal sealed class PreviewHost : Control
         uint len = 64u;
         var sb = new StringBuilder((int)len);
         // ASSOCSTR_SHELLEXTENSION = 16; ASSOCF_INIT_DEFAULTTOSTAR = 4
-        try { if (AssocQueryString(4, 16, ext, "{8895b1c6-b41f-4c1c-a562-0d564250836f}", sb, ref len) != 0) return null; } catch { return null; }
+        try { if (AssocQueryString(4, 16, ext, typeof(IPreviewHandler).GUID.ToString("B"), sb, ref len) != 0) return null; } catch { return null; }
         return Guid.TryParse(sb.ToString(), out var g) ? g : null;
     }
 
