@@ -78,7 +78,7 @@ public class PreviewTests
         Key(p, Keys.Right);
         Assert.Equal("Page 2 of 2", p.PageText);
         Key(p, Keys.Left);
-        Assert.True(Ui.Until(() => p.PageText == "Page 1 of 2"));
+        Assert.True(Ui.Until(() => p.PageText == "Page 1 of 2" && Page(view) != two));   // drawn, so it can't land after the resize's
 
         p.Width += 100;
         Assert.True(Ui.Until(() => Page(view)!.Width == view.Width * 2 && Page(view)!.Width != width), "not redrawn at the new width");
